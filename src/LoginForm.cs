@@ -6,7 +6,7 @@ namespace CarApp
 {
     public class LoginForm : Form
     {
-        private string conn = "Host=...";
+        private string conn = System.Configuration.ConfigurationManager.ConnectionStrings["dbwork"].ConnectionString;
         TextBox txtLogin = new TextBox();
         TextBox txtPassword = new TextBox();
         Button btnLogin = new Button();

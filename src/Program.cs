@@ -11,13 +11,14 @@ namespace CarApp
         static void Main()
         {
             Application.EnableVisualStyles();
+            if (new LoginForm().ShowDialog() != DialogResult.OK) return;
             Application.Run(new MainForm());
         }
     }
 
     class MainForm : Form
     {
-        string conn = "Host=db.example;Port=5432;Database=dbwork;Username=app_user;Password=<DB_PASSWORD>;";
+        string conn = System.Configuration.ConfigurationManager.ConnectionStrings["dbwork"].ConnectionString;
         DataGridView grid = new DataGridView();
         TextBox txtAdres = new TextBox(), txtPhone = new TextBox(), txtGorod = new TextBox();
         Button btnAdd = new Button(), btnUpdate = new Button(), btnDelete = new Button();
