@@ -1,9 +1,14 @@
 -- Tables and function that src/LoginForm.cs and src/Program.cs use. Loaded by db/setup.sh; safe to load again.
+CREATE EXTENSION IF NOT EXISTS pgcrypto;
+
+-- password holds a bcrypt hash: crypt('secret', gen_salt('bf')); LoginForm checks it with crypt().
 CREATE TABLE IF NOT EXISTS users (
     login text PRIMARY KEY,
     password text NOT NULL,
     role text NOT NULL
 );
+-- Hashes the passwords that earlier setups kept as plain text.
+UPDATE users SET password = crypt(password, gen_salt('bf')) WHERE password NOT LIKE '$2a$%';
 
 CREATE TABLE IF NOT EXISTS klient (
     id_klienta serial PRIMARY KEY,

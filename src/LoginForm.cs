@@ -34,7 +34,7 @@ namespace CarApp
                 using (var cn = new NpgsqlConnection(conn))
                 {
                     cn.Open();
-                    var cmd = new NpgsqlCommand("SELECT role FROM users WHERE login=@l AND password=@p", cn);
+                    var cmd = new NpgsqlCommand("SELECT role FROM users WHERE login=@l AND password=crypt(@p, password)", cn);
                     cmd.Parameters.AddWithValue("@l", txtLogin.Text);
                     cmd.Parameters.AddWithValue("@p", txtPassword.Text);
                     var result = cmd.ExecuteScalar();

@@ -59,7 +59,7 @@ namespace CarApp.Tests
         static string NewUser()
         {
             string login = Unique();
-            Sql("INSERT INTO users(login, password, role) VALUES(@p0, 'pw', 'manager')", login);
+            Sql("INSERT INTO users(login, password, role) VALUES(@p0, crypt('pw', gen_salt('bf')), 'manager')", login);
             return login;
         }
 
@@ -96,7 +96,12 @@ namespace CarApp.Tests
             bool mainOpened = false, loginSeen = false;
             onForm = f =>
             {
-                if (f is LoginForm login && !loginSeen) { loginSeen = true; atLogin(login); }
+                // Run outside the tick, so the timer can answer a message box; a refused login is closed to end the program.
+                if (f is LoginForm login && !loginSeen)
+                {
+                    loginSeen = true;
+                    login.BeginInvoke(new Action(() => { atLogin(login); if (login.DialogResult == DialogResult.None) login.Close(); }));
+                }
                 if (f is MainForm) { mainOpened = f.Text == "Продажа автомобилей"; f.Close(); }
             };
             typeof(MainForm).Assembly.GetType("CarApp.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
